@@ -47,10 +47,10 @@ internal sealed class CalibrationForm : Form
             var button = new Button { Text = text, Width = 550, Height = 42, Margin = new Padding(0, 0, 0, 10) };
             button.Click += async (_, _) =>
             {
-                // Hiding first, then waiting 400 ms, keeps this dialog out of the captured image;
-                // the finally block always shows it again, including after a cancelled pick or an
-                // error.
-                Hide();
+                // Turning the dialog transparent first, then waiting 400 ms, keeps it out of the
+                // captured image without ending its modal loop, as Hide() would; the finally block
+                // always makes it opaque again, including after a cancelled pick or an error.
+                Opacity = 0;
                 try
                 {
                     await Task.Delay(400);
@@ -93,7 +93,7 @@ internal sealed class CalibrationForm : Form
                 }
                 finally
                 {
-                    Show();
+                    Opacity = 1;
                     Activate();
                 }
             };
