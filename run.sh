@@ -19,6 +19,22 @@ debian() {
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${missing[@]}"
 }
 
+# A certificate for localhost and 127.0.0.1, made once and signed by a local authority that the
+# machine's trust store (and through ca-certificates-mono, Mono's) takes in.
+certificate() {
+  local dir=.run/cert
+  [ -f "$dir/server.pem" ] && return
+  mkdir -p "$dir"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PiCollector stand-in authority $(date +%s)" \
+    -keyout "$dir/authority.key" -out "$dir/authority.pem"
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$dir/server.key" -out "$dir/server.csr"
+  printf 'subjectAltName=DNS:localhost,DNS:127.0.0.1,IP:127.0.0.1\nbasicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\n' > "$dir/extensions"
+  openssl x509 -req -in "$dir/server.csr" -CA "$dir/authority.pem" -CAkey "$dir/authority.key" -CAcreateserial \
+    -days 825 -extfile "$dir/extensions" -out "$dir/server.pem"
+  cp "$dir/authority.pem" /usr/local/share/ca-certificates/picollector-stand-in.crt
+  update-ca-certificates
+}
+
 case "${1:-}" in
   test)
     models
@@ -26,8 +42,10 @@ case "${1:-}" in
     dotnet test PiCollector.slnx --no-build
     ;;
   app)
-    debian mono-complete libgdiplus xvfb x11-apps libx11-dev gcc fonts-noto-cjk
+    debian mono-complete libgdiplus xvfb x11-apps libx11-dev gcc fonts-noto-cjk ca-certificates-mono openssl
     dotnet build 001_PiCollectorApp/PiCollector.App.csproj
+    dotnet build stubs/server
+    certificate
     mkdir -p .run
     gcc -shared -fPIC -o .run/libuser32.so stubs/user32/user32.c -lX11
     started=()
@@ -38,6 +56,11 @@ case "${1:-}" in
       sleep 1
     fi
     xlogo -title "Pi Desktop" & started+=($!)
+    code=$(openssl rand -hex 4 | tr a-f A-F)
+    echo "Admin backend stand-in: https://localhost:8443, enrollment code $code"
+    dotnet stubs/server/bin/Debug/net10.0/PiCollector.StubServer.dll --urls https://localhost:8443 --EnrollmentCode "$code" \
+      --Kestrel:Certificates:Default:Path=.run/cert/server.pem --Kestrel:Certificates:Default:KeyPath=.run/cert/server.key &
+    started+=($!)
     (cd 001_PiCollectorApp/bin/Debug/net48 && LD_LIBRARY_PATH="$OLDPWD/.run" mono PiCollector.App.exe)
     ;;
   *)
