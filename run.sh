@@ -2,7 +2,9 @@
 # The project's commands; see README.md.
 #   ./run.sh test    builds everything and runs the tests
 #   ./run.sh app     starts the program under Mono with the stand-ins from stubs/
+#   ./run.sh example SCREENSHOT.png   reads a screenshot with the library's readers
 set -euo pipefail
+caller=$PWD
 cd "$(dirname "$0")"
 
 # The OCR models come from the npm package in package.json; the build copies them into models/.
@@ -63,8 +65,15 @@ case "${1:-}" in
     started+=($!)
     (cd 001_PiCollectorApp/bin/Debug/net48 && LD_LIBRARY_PATH="$OLDPWD/.run" mono PiCollector.App.exe)
     ;;
+  example)
+    models
+    dotnet build -v q 003_PiCollectorExample/PiCollector.Example.csproj >/dev/null
+    shot=${2:?usage: ./run.sh example SCREENSHOT.png}
+    [[ "$shot" = /* ]] || shot="$caller/$shot"
+    dotnet 003_PiCollectorExample/bin/Debug/net10.0/PiCollector.Example.dll "$shot"
+    ;;
   *)
-    echo "usage: ./run.sh test | app" >&2
+    echo "usage: ./run.sh test | app | example SCREENSHOT.png" >&2
     exit 2
     ;;
 esac
