@@ -1,6 +1,7 @@
 /*
  * Starts the collector: interrupted records are failed first, as LocalStore requires before any new
- * collection, and then the main window runs on the store in the user's local application data.
+ * collection, and then the main window runs on the store in the user's local application data. A
+ * stored file that cannot be read stops the start with its message.
  */
 using PiCollector.Core;
 
@@ -14,7 +15,18 @@ internal static class Program
         Application.EnableVisualStyles();
         var store = new LocalStore(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PiCollector"));
-        store.RecoverInterrupted();
-        Application.Run(new MainForm(store));
+        MainForm main;
+        try
+        {
+            store.RecoverInterrupted();
+            main = new MainForm(store);
+        }
+        catch (InvalidDataException ex)
+        {
+            // An unreadable file is kept as it is; its message tells the user to check it first.
+            MessageBox.Show(ex.Message, "无法启动");
+            return;
+        }
+        Application.Run(main);
     }
 }
