@@ -25,8 +25,6 @@ internal sealed class Backend : HttpMessageHandler
         _ => (HttpStatusCode.OK, "{}"),
     };
 
-    public IEnumerable<string> Paths => Calls.Select(c => new Uri(c.Url).AbsolutePath);
-
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
     {
         var body = JsonDocument.Parse(await request.Content!.ReadAsStringAsync(cancel)).RootElement.Clone();

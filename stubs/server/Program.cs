@@ -40,7 +40,7 @@ app.MapPost("/api/device/register", (Registration body) =>
     if (body.EnrollmentCode != enrollmentCode) return Error(403, "设备接入码无效，请在管理后台重新获取。", line);
     if (string.IsNullOrEmpty(body.DeviceId) || string.IsNullOrEmpty(body.DeviceToken)) return Error(400, "接入信息不完整。", line);
     if (deleted.ContainsKey(body.DeviceId)) return Error(410, "这台电脑已在管理后台被彻底删除，请以新设备重新接入。", line);
-    devices[body.DeviceId] = new Device(body.DeviceToken, body.DeviceCode, body.DeviceName);
+    devices[body.DeviceId] = new Device(body.DeviceToken);
     Log(line + " -> registered");
     return Results.Json(new { DeviceToken = body.DeviceToken });
 });
@@ -85,11 +85,9 @@ internal sealed record Registration(string DeviceId, string DeviceCode, string D
 
 internal sealed record Upload(List<JsonElement>? Records);
 
-internal sealed class Device(string token, string code, string name)
+internal sealed class Device(string token)
 {
     public string Token { get; } = token;
-    public string Code { get; } = code;
-    public string Name { get; } = name;
     public JsonElement? Heartbeat { get; set; }
     public ConcurrentDictionary<string, JsonElement> Records { get; } = new();
 }
