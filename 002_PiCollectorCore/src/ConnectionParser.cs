@@ -171,8 +171,11 @@ public static class ConnectionParser
     /// <summary>
     /// 判断计数行末尾是否带 help 图标，即是否需要裁图重识别。
     /// </summary>
-    public static bool EndsWithHelpIcon(SKBitmap image, TextLine label) =>
-        HelpIconRow(image, label, 0) != null;
+    public static bool EndsWithHelpIcon(SKBitmap image, TextLine label)
+    {
+        using var probe = HelpIconRow(image, label, 0);
+        return probe != null;
+    }
 
     /// <summary>
     /// Finds runs of inked columns in a band around the label's centre and accepts the last run as
