@@ -45,7 +45,7 @@ case "${1:-}" in
     ;;
   app)
     debian mono-complete libgdiplus xvfb x11-apps libx11-dev gcc fonts-noto-cjk ca-certificates-mono openssl
-    dotnet build 001_PiCollectorApp/PiCollector.App.csproj
+    dotnet build PiCollector.App/PiCollector.App.csproj
     dotnet build stubs/server
     certificate
     mkdir -p .run
@@ -63,14 +63,14 @@ case "${1:-}" in
     dotnet stubs/server/bin/Debug/net10.0/PiCollector.StubServer.dll --urls https://localhost:8443 --EnrollmentCode "$code" \
       --Kestrel:Certificates:Default:Path=.run/cert/server.pem --Kestrel:Certificates:Default:KeyPath=.run/cert/server.key &
     started+=($!)
-    (cd 001_PiCollectorApp/bin/Debug/net48 && LD_LIBRARY_PATH="$OLDPWD/.run" mono PiCollector.App.exe)
+    (cd PiCollector.App/bin/Debug/net48 && LD_LIBRARY_PATH="$OLDPWD/.run" mono PiCollector.App.exe)
     ;;
   example)
     models
-    dotnet build -v q 003_PiCollectorExample/PiCollector.Example.csproj >/dev/null
+    dotnet build -v q PiCollector.Example/PiCollector.Example.csproj >/dev/null
     shot=${2:?usage: ./run.sh example SCREENSHOT.png}
     [[ "$shot" = /* ]] || shot="$caller/$shot"
-    dotnet 003_PiCollectorExample/bin/Debug/net10.0/PiCollector.Example.dll "$shot"
+    dotnet PiCollector.Example/bin/Debug/net10.0/PiCollector.Example.dll "$shot"
     ;;
   *)
     echo "usage: ./run.sh test | app | example SCREENSHOT.png" >&2
