@@ -118,12 +118,12 @@ public static class ConnectionParser
             // glyph dropped and then everything except ASCII digits removed.
             var original = string.Concat(StripHelpIcon(Suffix(label, direction) + string.Concat(Nearby(lines, label).Select(x => x.Text)))
                 .Where(char.IsAsciiDigit));
-            var best = "";
+            var fragment = "";
             foreach (var scale in new[] { 2, 3, 1 })
             {
                 using var cropped = HelpIconRow(image, label, scale);
                 var row = reread(cropped).OrderBy(x => x.Left).ToArray();
-                best = string.Concat(row.Select(x => x.Text));
+                fragment = string.Concat(row.Select(x => x.Text));
                 var match = Regex.Match(
                     string.Concat(row.Select(x => x.Compact)),
                     @"^(?:Outgoing|Inco[mn]ing)connections[:：.．;]?(\d{1,6})$",
@@ -139,7 +139,7 @@ public static class ConnectionParser
                 return int.Parse(digits, NumberStyles.None, CultureInfo.InvariantCulture);
             }
             throw new CollectionException("node_connections_unreadable",
-                $"{direction} connections 数字识别失败（识别片段：{Preview(best)}），未用 0 代替。");
+                $"{direction} connections 数字识别失败（识别片段：{Preview(fragment)}），未用 0 代替。");
         }
         return ParseCount(lines, direction);
     }
@@ -185,7 +185,7 @@ public static class ConnectionParser
     public static SKBitmap HelpIconRow(SKBitmap image, TextLine label, int scale)
     {
         // Weighted brightness under 200 counts as ink: white scores 255, mid grey 128.
-        bool Ink(SKColor op) => (op.Red * 3 + op.Green * 6 + op.Blue) / 10 < 200;
+        bool Ink(SKColor color) => (color.Red * 3 + color.Green * 6 + color.Blue) / 10 < 200;
         var heightPx = label.Height;
         var left = Math.Clamp((int)label.Left, 0, image.Width - 1);
         var right = Math.Clamp((int)Math.Ceiling(label.Right + heightPx * 2), left + 1, image.Width);
@@ -208,49 +208,49 @@ public static class ConnectionParser
             }
         }
         if (segments.Count < 4) return null!;
-        var digit = segments[^1];
-        var digitWidth = digit.End - digit.Start + 1;
-        var digitTop = bottom;
-        var digitBottom = -1;
+        var icon = segments[^1];
+        var iconWidth = icon.End - icon.Start + 1;
+        var iconTop = bottom;
+        var iconBottom = -1;
         var area = 0;
         for (var y = top; y < bottom; y++)
-            for (var x = digit.Start; x <= digit.End; x++)
+            for (var x = icon.Start; x <= icon.End; x++)
                 if (Ink(image.GetPixel(x, y)))
                 {
                     area++;
-                    digitTop = Math.Min(digitTop, y);
-                    digitBottom = Math.Max(digitBottom, y);
+                    iconTop = Math.Min(iconTop, y);
+                    iconBottom = Math.Max(iconBottom, y);
                 }
-        var digitHeight = digitBottom - digitTop + 1;
+        var iconHeight = iconBottom - iconTop + 1;
         // 末段须明显宽于其余各段的中位宽度，且大致方块状、笔画密实。
         var widths = segments.SkipLast(1).Select(x => x.End - x.Start + 1).OrderBy(x => x).ToArray();
         // Median width of the earlier runs: sorted widths 3, 5 and 9 give 5, so the last run needs
         // at least 8 pixels.
-        var labelWidth = widths[widths.Length / 2];
-        if (digitWidth < labelWidth * 1.6) return null!;
+        var medianWidth = widths[widths.Length / 2];
+        if (iconWidth < medianWidth * 1.6) return null!;
         // Width over height must lie between 0.7 and 1.45, and ink must fill at least half the
         // bounding box.
-        if (digitWidth / (double)digitHeight is < .7 or > 1.45) return null!;
-        if (area < digitWidth * digitHeight * .5) return null!;
+        if (iconWidth / (double)iconHeight is < .7 or > 1.45) return null!;
+        if (area < iconWidth * iconHeight * .5) return null!;
         // The gap to the previous run may not exceed 0.6 label heights, so a distant mark is not
         // taken as the icon.
-        if (digit.Start - segments[^2].End - 1 > heightPx * .6) return null!;
+        if (icon.Start - segments[^2].End - 1 > heightPx * .6) return null!;
         // 裁出末段之前的整行，上下比判定区域多留一些。
         var cropLeft = Math.Max(0, left - 2);
         var cropRight = segments[^2].End + 2;
         var rowTop = Math.Clamp((int)(label.MidY - heightPx * .45), 0, image.Height - 1);
         var rowBottom = Math.Clamp((int)Math.Ceiling(label.MidY + heightPx * .45), rowTop + 1, image.Height);
-        if (cropRight >= digit.Start) return null!;
+        if (cropRight >= icon.Start) return null!;
         // scale == 0 只是探针。
         if (scale == 0) return new SKBitmap(1, 1, false);
         // Each side gets 32 white pixels, so a 300 by 18 pixel row at scale 2 becomes 664 by 100.
         var crop = new SKBitmap(
             (cropRight - cropLeft) * scale + 64,
             (rowBottom - rowTop) * scale + 64, false);
-        using var g = new SKCanvas(crop);
-        g.Clear(SKColors.White);
+        using var canvas = new SKCanvas(crop);
+        canvas.Clear(SKColors.White);
         using var paint = new SKPaint { IsAntialias = true, FilterQuality = SKFilterQuality.High };
-        g.DrawBitmap(image, new SKRect(cropLeft, rowTop, cropRight, rowBottom),
+        canvas.DrawBitmap(image, new SKRect(cropLeft, rowTop, cropRight, rowBottom),
             new SKRect(32, 32, crop.Width - 32, crop.Height - 32), paint);
         return crop;
     }
