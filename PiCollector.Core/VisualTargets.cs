@@ -24,7 +24,7 @@ public static class VisualTargets
         }
         int sw = image.Width / step, sh = image.Height / step;
         var seen = new bool[sw * sh];
-        var components = new List<(int Mass, int Left, int Top, int W, int H)>();
+        var components = new List<(int Mass, int CenterX, int CenterY, int W, int H)>();
         // Search covers about the rightmost quarter of the width and the band from 14% to 78% of
         // the height.
         int startX = (int)(sw * .72), endX = (int)(sw * .995), startY = (int)(sh * .14), endY = (int)(sh * .78);
@@ -56,15 +56,14 @@ public static class VisualTargets
                 // The aspect ratio must lie strictly between 0.65 and 1.5, and green cells must
                 // fill over a quarter of the bounding box.
                 if (ratio <= .65 || ratio >= 1.5 || mass <= w * h * .25) continue;
-                // The Left and Top slots receive the box centre, which the returned point reads
-                // back and scales by step.
+                // The box centre is kept, and the returned point scales it by step.
                 components.Add((mass, (left + right) / 2, (top + bottom) / 2, w, h));
             }
         var best = components.OrderByDescending(c => c.Mass).ToArray();
         // If the second largest mass exceeds 70% of the largest, e.g. 80 against 100, the result
         // is treated as ambiguous.
         if (best.Length == 0 || best.Length > 1 && best[1].Mass > best[0].Mass * .7) return null;
-        return new RelativePoint((double)(best[0].Left * step) / image.Width, (double)(best[0].Top * step) / image.Height);
+        return new RelativePoint((double)(best[0].CenterX * step) / image.Width, (double)(best[0].CenterY * step) / image.Height);
     }
 
     // Finds a white three-line glyph near the top of the screen.
@@ -91,15 +90,15 @@ public static class VisualTargets
             // Mates start within 3 pixels, differ in width by at most 4 and lie up to 1.2 widths
             // below; the run itself is included.
             var mates = runs.Where(r => Math.Abs(r.X - run.X) <= 3 && Math.Abs(r.Width - run.Width) <= 4 && r.Y >= run.Y && r.Y - run.Y <= run.Width * 1.2).OrderBy(r => r.Y).ToArray();
-            var lines = new List<List<int>>();
+            var bars = new List<List<int>>();
             foreach (var m in mates)
             {
                 // Rows one pixel apart merge into one bar, so a thick stroke counts once.
-                if (lines.Count == 0 || m.Y - lines[^1][^1] > 1) lines.Add(new());
-                lines[^1].Add(m.Y);
+                if (bars.Count == 0 || m.Y - bars[^1][^1] > 1) bars.Add(new());
+                bars[^1].Add(m.Y);
             }
-            if (lines.Count < 3) continue;
-            double a = lines[0].Average(), b = lines[1].Average(), c = lines[2].Average();
+            if (bars.Count < 3) continue;
+            double a = bars[0].Average(), b = bars[1].Average(), c = bars[2].Average();
             // Bars at 100, 110 and 120 with width 30 pass: gap 10 is at least 2.5, the gaps differ
             // by 0, and the span of 20 fits within the width.
             if (b - a >= 2.5 && Math.Abs(c - b - (b - a)) <= 3 && c - a <= run.Width)
