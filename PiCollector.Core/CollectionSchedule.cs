@@ -39,10 +39,10 @@ public static class CollectionSchedule
                 var slot = new DateTimeOffset(date.AddMinutes(minutes), BeijingOffset);
                 // Slots before fourDailySince keep only 15:00 and 21:00; from it on, or when it is
                 // null, only 06:00, 12:00, 18:00 and 23:50.
-                var fourDaily = !fourDailySince.HasValue || slot >= fourDailySince.Value
+                var active = !fourDailySince.HasValue || slot >= fourDailySince.Value
                     ? minutes is 360 or 720 or 1080 or 1430
                     : minutes is 900 or 1260;
-                if (fourDaily && slot >= from && slot <= to) yield return slot;
+                if (active && slot >= from && slot <= to) yield return slot;
             }
     }
 
