@@ -5,6 +5,7 @@
  * waiting text. StableCode accepts a code only when two captures read the same.
  */
 using System.Text.RegularExpressions;
+using SkiaSharp;
 
 namespace PiCollector.Core;
 
@@ -14,7 +15,7 @@ public static class SignInParser
         => lines.Any(x => x.Confidence >= 0.90f && x.Compact.TrimEnd('!', '！').Equals("WelcometoPi", StringComparison.OrdinalIgnoreCase)) &&
            lines.Any(x => x.Confidence >= 0.85f && x.Compact.Contains("downloadthePiNetworkmobileapp", StringComparison.OrdinalIgnoreCase));
 
-    public static RelativePoint? WelcomeLoginButton(IReadOnlyList<TextLine> lines, global::SkiaSharp.SKBitmap image)
+    public static RelativePoint? WelcomeLoginButton(IReadOnlyList<TextLine> lines, SKBitmap image)
     {
         if (!IsWelcome(lines)) return null;
         var anchors = lines.Where(x =>
@@ -28,8 +29,8 @@ public static class SignInParser
         int orange = 0, total = 0;
         // Samples every second pixel in a box padded by half the line height vertically and one
         // full height on each side, clamped to the bitmap.
-        for (int y = Math.Max(0, (int)(a.Top - a.Height * .5)); y < Math.Min((double)image.Height, a.Bottom + a.Height * .5); y += 2)
-        for (int x = Math.Max(0, (int)(a.Left - a.Height)); x < Math.Min((float)image.Width, a.Right + a.Height); x += 2)
+        for (int y = Math.Max(0, (int)(a.Top - a.Height * .5)); y < Math.Min(image.Height, a.Bottom + a.Height * .5); y += 2)
+        for (int x = Math.Max(0, (int)(a.Left - a.Height)); x < Math.Min(image.Width, a.Right + a.Height); x += 2)
         {
             var c = image.GetPixel(x, y);
             total++;
