@@ -175,8 +175,8 @@ public static class FieldParser
             // followed by the end, whitespace, a Chinese character or the tuning notice, so "3.25
             // π" yields 3.25 while "12.5x" is ignored.
             var match = Regex.Match(v.Text.Trim(), @"^(\d{1,6}(?:\.\d{1,6})?)(?=$|\s|[\p{IsCJKUnifiedIdeographs}]|Tuning\s*in\s*progress\b)", RegexOptions.IgnoreCase);
-            if (!match.Success) continue; decimal parsed;
-            if (decimal.TryParse(match.Groups[1].Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out parsed))
+            if (!match.Success) continue;
+            if (decimal.TryParse(match.Groups[1].Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var parsed))
                 values.Add(parsed);
         }
         // Zero or several numbers throw; no default value is substituted.
