@@ -4,8 +4,6 @@
  * the current UTC start time and sync status local_only; later changes are made as copies through
  * with expressions.
  */
-using System.Text.Json.Serialization;
-
 namespace PiCollector.Core;
 
 /// <summary>

@@ -2,7 +2,6 @@
  * Builds short status text from recognised page lines with long numbers masked, cleans progress
  * step names, and prunes old screenshots from a folder.
  */
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace PiCollector.Core;

@@ -8,7 +8,6 @@
  * GlyphSpacing inspects bitmap pixels to restore a space between Chinese glyphs.
  */
 using System.Globalization;
-using System.Linq;
 using System.Text.RegularExpressions;
 using SkiaSharp;
 

@@ -3,7 +3,6 @@
  * 4.8 lacks and the shared source calls, so that source stays as it is written for current .NET.
  */
 #if NETFRAMEWORK
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
