@@ -162,13 +162,13 @@ public sealed class LocalStore
     {
         // UTF-8 with a byte-order mark lets spreadsheet programs detect the encoding of the
         // Chinese headers. An existing file at path is overwritten.
-        using var stream = new StreamWriter(path, false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
-        stream.WriteLine("电脑编号,电脑名称,采集昵称,节点奖励,计划时间(北京时间),实际开始时间(北京时间),完成时间(北京时间),状态,原因,记录ID,原始昵称,账号标识,姓名处理方式,Out,Inc,采集时授权码");
+        using var writer = new StreamWriter(path, false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        writer.WriteLine("电脑编号,电脑名称,采集昵称,节点奖励,计划时间(北京时间),实际开始时间(北京时间),完成时间(北京时间),状态,原因,记录ID,原始昵称,账号标识,姓名处理方式,Out,Inc,采集时授权码");
         foreach (var item in All())
         {
             // Values must stay in header order. Numbers use the invariant culture so decimals
             // always use a dot, and null values become empty quoted cells.
-            stream.WriteLine(string.Join(',', new[]
+            writer.WriteLine(string.Join(',', new[]
             {
                 item.DeviceCode, item.DeviceName, item.Nickname,
                 item.NodeReward?.ToString(System.Globalization.CultureInfo.InvariantCulture),
